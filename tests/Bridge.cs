@@ -30,7 +30,7 @@ internal sealed class Bridge : IDisposable
     {
         using (var kill = Process.Start("pkill", "-f ZalmeLix.Tymio.Bridge.exe")) kill.WaitForExit();
         if (Directory.Exists(Stubs)) Directory.Delete(Stubs, true);
-        File.Delete(Seen);
+        if (File.Exists(Seen)) File.Delete(Seen);
         Wait(() => Status().Result is null, "port 8181 free");
     }
 
