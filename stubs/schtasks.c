@@ -21,7 +21,7 @@ int main(int argc, char **argv)
     const char *verb = argc > 1 ? argv[1] : "", *name = NULL, *command = NULL;
     char path[MAX_PATH], line[4096] = "";
     unsigned long process = 0;
-    BOOL force = FALSE;
+    BOOL force = FALSE, known;
     FILE *file;
     for (int i = 2; i < argc; i++)
         if (!_stricmp(argv[i], "/F")) force = TRUE;
@@ -33,7 +33,7 @@ int main(int argc, char **argv)
         return 1;
     }
     snprintf(path, sizeof path, "C:\\stubs\\tasks\\%s", name);
-    if ((file = fopen(path, "r")))
+    if ((known = (file = fopen(path, "r")) != NULL))
     {
         if (fgets(line, sizeof line, file) && fscanf(file, "%lu", &process) != 1) process = 0;
         line[strcspn(line, "\r\n")] = 0;
@@ -41,12 +41,12 @@ int main(int argc, char **argv)
     }
     if (!_stricmp(verb, "/Create"))
     {
-        if (!command || (file && !force)) return 1;
+        if (!command || (known && !force)) return 1;
         CreateDirectoryA("C:\\stubs", NULL);
         CreateDirectoryA("C:\\stubs\\tasks", NULL);
         return Save(path, command, 0);
     }
-    if (!file)
+    if (!known)
     {
         fprintf(stderr, "FOUT: de taak \"%s\" bestaat niet.\n", name);
         return 1;
