@@ -48,23 +48,30 @@ static HRESULT Touch(Session *session, char *pattern)
         FILE *file = fopen(TOUCH, "r");
         if (!file) continue;
         Sleep(50);
-        *pattern = 0;
         if (fscanf(file, "%63s", pattern) != 1) *pattern = 0;
         fclose(file);
         if (DeleteFileA(TOUCH)) return *pattern ? S_OK : WINBIO_E_BAD_CAPTURE;
     }
 }
 
+/* The next line of the templates that holds a pattern, a SID and a subfactor. */
+static BOOL NextTemplate(FILE *file, char *pattern, char *sid, unsigned *sub)
+{
+    char line[256];
+    while (fgets(line, sizeof line, file))
+        if (sscanf(line, "%63s %191s %u", pattern, sid, sub) == 3) return TRUE;
+    return FALSE;
+}
+
 /* The template of a pattern: its SID and subfactor. */
 static BOOL Enrolled(const char *pattern, char *sid, UCHAR *sub)
 {
-    char line[256], text[64], owner[192];
+    char text[64], owner[192];
     unsigned factor;
     BOOL found = FALSE;
     FILE *file = fopen(TEMPLATES, "r");
     if (!file) return FALSE;
-    while (!found && fgets(line, sizeof line, file))
-        found = sscanf(line, "%63s %191s %u", text, owner, &factor) == 3 && !strcmp(text, pattern);
+    while (!found && NextTemplate(file, text, owner, &factor)) found = !strcmp(text, pattern);
     fclose(file);
     if (found && sid) strcpy(sid, owner);
     if (found && sub) *sub = (UCHAR)factor;
@@ -136,7 +143,7 @@ API WinBioEnumBiometricUnits(ULONG factor, ULONG **schemas, SIZE_T *count)
 /* The subfactors enrolled under the identity's SID. */
 API WinBioEnumEnrollments(ULONG handle, ULONG unit, Identity *identity, UCHAR **subs, SIZE_T *count)
 {
-    char line[256], text[64], owner[192], *sid;
+    char text[64], owner[192], *sid;
     unsigned factor;
     FILE *file;
     if (!Find(handle)) return E_HANDLE;
@@ -146,8 +153,8 @@ API WinBioEnumEnrollments(ULONG handle, ULONG unit, Identity *identity, UCHAR **
     *count = 0;
     if ((file = fopen(TEMPLATES, "r")))
     {
-        while (*count < 256 && fgets(line, sizeof line, file))
-            if (sscanf(line, "%63s %191s %u", text, owner, &factor) == 3 && !_stricmp(owner, sid)) (*subs)[(*count)++] = (UCHAR)factor;
+        while (*count < 256 && NextTemplate(file, text, owner, &factor))
+            if (!_stricmp(owner, sid)) (*subs)[(*count)++] = (UCHAR)factor;
         fclose(file);
     }
     LocalFree(sid);

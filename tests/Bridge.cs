@@ -143,10 +143,10 @@ internal sealed class Client : IDisposable
     }
 
     /// <summary>Takes the first message of the type that matches, waiting for it.</summary>
-    internal JsonElement Next(string type, Func<JsonElement, bool>? match = null, int seconds = 30)
+    internal JsonElement Next(string type, Func<JsonElement, bool>? match = null)
     {
         JsonElement? found = null;
-        Bridge.Wait(() => (found = Take(type, match)) is not null, "a " + type + " message", seconds);
+        Bridge.Wait(() => (found = Take(type, match)) is not null, "a " + type + " message", 30);
         return found!.Value;
     }
 
