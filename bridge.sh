@@ -19,7 +19,7 @@ x86_64-w64-mingw32-gcc -O2 -shared -o "$system32/winscard.dll" stubs/winscard.c
 x86_64-w64-mingw32-gcc -O2 -o "$system32/schtasks.exe" stubs/schtasks.c
 dotnet publish src -c Release -r win-x64 --self-contained -o publish -nologo -v q
 if [ "${1:-}" = test ]; then
-  wineserver -p </dev/null >/dev/null 2>&1
+  wineserver -w && wineserver -p </dev/null >/dev/null 2>&1
   trap 'wineserver -k' EXIT
   dotnet test tests -nologo
 else
