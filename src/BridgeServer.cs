@@ -2,6 +2,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -14,6 +15,8 @@ namespace ZalmeLix.Tymio.Bridge;
 /// </summary>
 internal sealed class BridgeServer : IDisposable
 {
+    private static readonly ConditionalWeakTable<NetworkStream, SemaphoreSlim> WriteGates = new();
+    private static string OriginsFile => Path.Combine(Program.RuntimeDirectory, "allowed-origins.txt");
     private readonly ConcurrentDictionary<TcpClient, byte> _clients = new();
     private readonly int _port;
     private TcpListener? _listener;
@@ -49,11 +52,17 @@ internal sealed class BridgeServer : IDisposable
             using var stream = client.GetStream();
             var header = await ReadHeader(stream, token);
             var key = header.Split("\r\n").FirstOrDefault(line => line.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase))?.Split(':', 2)[1].Trim();
+            var origin = header.Split("\r\n").FirstOrDefault(line => line.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase))?.Split(':', 2)[1].Trim();
+            if (origin is not null && !(File.Exists(OriginsFile) && File.ReadLines(OriginsFile).Any(line => string.Equals(line.Trim(), origin, StringComparison.OrdinalIgnoreCase))))
+            {
+                await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"), token);
+                return;
+            }
             if (key is null)
             {
                 var json = JsonSerializer.Serialize(ReadyPayload?.Invoke() ?? new { app = "ZalmeLix Tymio Bridge", status = "running", clients = _clients.Count, version = "3.5.0", background = true });
                 var body = Encoding.UTF8.GetBytes(json);
-                var response = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nAccess-Control-Allow-Origin: *\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
+                var response = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\n{(origin is null ? "" : $"Access-Control-Allow-Origin: {origin}\r\n")}Content-Length: {body.Length}\r\nConnection: close\r\n\r\n");
                 await stream.WriteAsync(response, token);
                 await stream.WriteAsync(body, token);
                 return;
@@ -114,7 +123,10 @@ internal sealed class BridgeServer : IDisposable
     else if (data.Length < 65536) { frame.WriteByte(126); frame.WriteByte((byte)(data.Length >> 8)); frame.WriteByte((byte)data.Length); }
     else { frame.WriteByte(127); for (var i = 7; i >= 0; i--) frame.WriteByte((byte)((long)data.Length >> (8 * i))); }
     frame.Write(data);
-    await stream.WriteAsync(frame.ToArray(), token);
+    var gate = WriteGates.GetValue(stream, _ => new SemaphoreSlim(1, 1));
+    await gate.WaitAsync(token);
+    try { await stream.WriteAsync(frame.ToArray(), token); }
+    finally { gate.Release(); }
 }
     public void Dispose() { _cancellation?.Cancel(); _listener?.Stop(); foreach (var c in _clients.Keys) c.Dispose(); _cancellation?.Dispose(); }
 }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.WebSockets;
 using Xunit;
 
 namespace ZalmeLix.Tymio.Bridge.Tests;
@@ -26,5 +28,20 @@ public sealed class ServerTests
         Assert.Equal("3.5.0", client.Next("ready").GetProperty("version").GetString());
         client.Ping();
         Bridge.Wait(() => client.Pongs == 1, "a pong");
+    }
+
+    [Fact]
+    public async Task Only_a_listed_browser_origin_is_served()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Bridge.Seen)!);
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(Bridge.Seen)!, "allowed-origins.txt"), "https://app.example\n");
+        using var bridge = Bridge.Start();
+        using var http = new HttpClient();
+        Task<HttpResponseMessage> Get(string origin) => http.SendAsync(new(HttpMethod.Get, "http://localhost:8181/") { Headers = { { "Origin", origin } } });
+        Assert.Equal(HttpStatusCode.Forbidden, (await Get("https://other.example")).StatusCode);
+        Assert.Equal("https://app.example", Assert.Single((await Get("https://app.example")).Headers.GetValues("Access-Control-Allow-Origin")));
+        using var socket = new ClientWebSocket();
+        socket.Options.SetRequestHeader("Origin", "https://other.example");
+        await Assert.ThrowsAsync<WebSocketException>(() => socket.ConnectAsync(new Uri("ws://localhost:8181/"), default));
     }
 }
