@@ -33,8 +33,8 @@ public sealed class ServerTests
     [Fact]
     public async Task Only_a_listed_browser_origin_is_served()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Bridge.Seen)!);
-        File.WriteAllText(Path.Combine(Path.GetDirectoryName(Bridge.Seen)!, "allowed-origins.txt"), "https://app.example\n");
+        var runtime = Directory.CreateDirectory(Path.GetDirectoryName(Bridge.Seen)!).FullName;
+        File.WriteAllText(Path.Combine(runtime, "allowed-origins.txt"), "https://app.example\n");
         using var bridge = Bridge.Start();
         using var http = new HttpClient();
         Task<HttpResponseMessage> Get(string origin) => http.SendAsync(new(HttpMethod.Get, "http://localhost:8181/") { Headers = { { "Origin", origin } } });
