@@ -14,10 +14,10 @@ internal sealed class FingerReader : IDisposable
     private const uint SystemPool = 1u;
     private const uint IdSid = 3u;
     private const int WINBIO_IDENTITY_SIZE = 128;
-    private const int E_NO_MATCH = -2146861053;
+    private const int E_UNKNOWN_ID = -2146861053;
     private const int E_CANCELED = -2146861052;
-    private const int E_UNKNOWN_ID = -2146861051;
-    private const int E_BUSY = -2146861050;
+    private const int E_NO_MATCH = -2146861051;
+    private const int E_CAPTURE_ABORTED = -2146861050;
     private const int E_BAD_CAPTURE = -2146861048;
     private const int E_ACCESS = -2147024891;
     private const int I_MORE_DATA = 589825;
@@ -249,7 +249,7 @@ internal sealed class FingerReader : IDisposable
                         Thread.Sleep(1500);
                         continue;
                     }
-                    else if (hr == E_BUSY)
+                    else if (hr == E_CAPTURE_ABORTED)
                     {
                         Thread.Sleep(1000);
                     }
