@@ -44,7 +44,7 @@ sealed class CardReader : IDisposable
                                 _presentCards[reader] = uid; Program.Log("Kaart gelezen via " + reader + ": " + uid); CardDetected?.Invoke(uid);
                             }
                         }
-                        else if (string.IsNullOrEmpty(uid))
+                        else
                         {
                             _presentCards.Remove(reader);
                         }
