@@ -1,7 +1,5 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using Microsoft.Win32;
@@ -292,7 +290,7 @@ internal sealed class FingerReader : IDisposable
             if (WinBioEnumEnrollments(session, unit.Value, identity, out var subs, out var count) != 0) return 0;
             // With several enrolled fingers the result is ambiguous, so 0 is returned rather than
             // picking one; with one, the single byte is that finger.
-            try { return (int)count == 1 ? Marshal.ReadByte(subs, 0) : (byte)0; }
+            try { return count == 1 ? Marshal.ReadByte(subs, 0) : (byte)0; }
             finally { WinBioFree(subs); }
         }
         catch { return 0; }
@@ -472,7 +470,7 @@ internal sealed class FingerReader : IDisposable
             if (WinBioEnumBiometricUnits(Factor, out var schemas, out var count) != 0) return null;
             // Only the first unit is used; its ID is read as the first 4 bytes of the first schema
             // entry.
-            try { return (uint)count > 0 ? (uint)Marshal.ReadInt32(schemas) : null; }
+            try { return count > 0 ? (uint)Marshal.ReadInt32(schemas) : null; }
             finally { WinBioFree(schemas); }
         }
         catch { return null; }
