@@ -51,8 +51,8 @@ internal sealed class BridgeServer : IDisposable
         {
             using var stream = client.GetStream();
             var header = await ReadHeader(stream, token);
-            var key = header.Split("\r\n").FirstOrDefault(line => line.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase))?.Split(':', 2)[1].Trim();
-            var origin = header.Split("\r\n").FirstOrDefault(line => line.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase))?.Split(':', 2)[1].Trim();
+            var key = HeaderField(header, "Sec-WebSocket-Key");
+            var origin = HeaderField(header, "Origin");
             if (origin is not null && !(File.Exists(OriginsFile) && File.ReadLines(OriginsFile).Any(line => string.Equals(line.Trim(), origin, StringComparison.OrdinalIgnoreCase))))
             {
                 await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"), token);
@@ -102,6 +102,8 @@ internal sealed class BridgeServer : IDisposable
         try { await WriteFrame(client.GetStream(), json, _cancellation?.Token ?? CancellationToken.None); }
         catch { _clients.TryRemove(client, out _); client.Dispose(); ClientCountChanged?.Invoke(_clients.Count); }
     }
+    private static string? HeaderField(string header, string name) =>
+        header.Split("\r\n").FirstOrDefault(line => line.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase))?.Split(':', 2)[1].Trim();
     private static async Task<string> ReadHeader(NetworkStream stream, CancellationToken token)
     {
         var data = new List<byte>();
